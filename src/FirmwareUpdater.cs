@@ -104,9 +104,10 @@ namespace FirmwareUpdate
             }
 
             EraseFirmware();
-            // Data pages are written before the header, and the header is verified before the
-            // update is started. Only after that does StartUpdateFirmware run.
+            // Data pages are written and verified before the header, and the header is verified
+            // before the update is started. Only after that does StartUpdateFirmware run.
             WriteFirmware();
+            VerifyFirmware();
             WriteFirmwareHeader();
             VerifyFirmwareHeader();
             StartUpdateFirmware();

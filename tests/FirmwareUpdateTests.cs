@@ -155,6 +155,8 @@ public class FormMainTests : IDisposable
         string field = RunUpdate("", 1);
 
         Assert.Contains("Скорость 115200 установлена.", field);
+        Assert.Contains("Проверка сектора FLASH - 3/3", field);
+        Assert.True(field.IndexOf("Проверка сектора FLASH - 3/3") < field.IndexOf("Запись заголовка..."));
         Assert.Contains("Обновление прошивки началось.", field);
         Assert.DoesNotContain(Log(), l => l.StartsWith("RebootAddress"));
         Assert.Contains(Log(), l => l.StartsWith("ChangeSpeed"));
