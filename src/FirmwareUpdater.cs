@@ -42,7 +42,8 @@ namespace FirmwareUpdate
 
         }
         /// <summary>
-        /// Exceptions are shown on the form instead of propagating to the caller.
+        /// Exceptions are shown on the form instead of propagating to the caller, and make it
+        /// return false.
         /// </summary>
         public bool DoUpdate()
         {
@@ -53,10 +54,12 @@ namespace FirmwareUpdate
             catch (FendevikProtocolException ex)
             {
                 _formMain.ErrorTextFieldInvoke("Ошибка! " + ex.Message);
+                return false;
             }
             catch (Exception ex)
             {
                 _formMain.ErrorTextFieldInvoke("Ошибка! " + ex.Message);
+                return false;
             }
             return true;
         }
@@ -136,8 +139,8 @@ namespace FirmwareUpdate
                 {
                     TimeSpan span = DateTime.Now - timeStart;
                     // For the first 10 seconds, sync bytes are sent every 50 ms. After that,
-                    // GetVersion decides success. Protocol exceptions restart the loop; any other
-                    // exception ends it and returns false.
+                    // GetVersion decides success. Protocol exceptions restart the loop until 20 seconds
+                    // have passed; after that, or on any other exception, it ends and returns false.
                     if (span.TotalSeconds > 10)
                     {
                         if (_protocol.CmdGetVersion(out _firmwareInfo) != FendevikProtocol.ASK)
@@ -156,7 +159,8 @@ namespace FirmwareUpdate
                 }
                 catch (FendevikProtocolException)
                 {
-
+                    if ((DateTime.Now - timeStart).TotalSeconds > 20)
+                        break;
                 }
                 catch (Exception ex)
                 {

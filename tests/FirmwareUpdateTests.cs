@@ -201,6 +201,33 @@ public class FormMainTests : IDisposable
     }
 
     [Fact]
+    public void VersionRequestsAnsweredWithNackGiveUp()
+    {
+        SerialPort device = new SerialPort(_dir + "/device", 9600);
+        device.Open();
+        new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                    if (device.ReadByte() == 0xA5)
+                    {
+                        for (int i = 0; i < 4; i++)
+                            device.ReadByte();
+                        device.Write(new byte[] { 0xA5, 0x01, 0x15, 0, 0, 0xBB }, 0, 6);
+                    }
+            }
+            catch (Exception)
+            {
+            }
+        }) { IsBackground = true }.Start();
+        string field = RunUpdate("", 0);
+        device.Close();
+
+        Assert.Contains("Ошибка! GetVersion (NACK)", field);
+    }
+
+    [Fact]
     public async Task ReplyWithAWrongChecksumThrows()
     {
         SerialPort device = new SerialPort(_dir + "/device", 9600);
