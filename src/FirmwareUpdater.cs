@@ -9,7 +9,7 @@ namespace FirmwareUpdate
     /// </summary>
     class FirmwareUpdater
     {
-        private const uint Boot_Loader_Version_With_Miltibaudrate = 0x1050000;
+        private const uint Boot_Loader_Version_With_Multibaudrate = 0x1050000;
         private const uint Boot_Loader_Version_With_Extended_Sector_Count = 0x1050100;
         private const int FLASH_SECTOR_DATA_SIZE = 512;
 
@@ -92,11 +92,11 @@ namespace FirmwareUpdate
                speed =_formMain.speedComboBox.SelectedIndex;
            }));
             // ChangeSpeed runs only when the bootloader version is at least
-            // Boot_Loader_Version_With_Miltibaudrate. Otherwise the update continues at the
+            // Boot_Loader_Version_With_Multibaudrate. Otherwise the update continues at the
             // current speed after a message.
             if (speed== 1)//115200
             {
-                if (_firmwareInfo.VersionBootloader >= Boot_Loader_Version_With_Miltibaudrate)
+                if (_firmwareInfo.VersionBootloader >= Boot_Loader_Version_With_Multibaudrate)
                 {
                     ChangeSpeed();
                 }
