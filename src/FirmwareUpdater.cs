@@ -192,8 +192,8 @@ namespace FirmwareUpdate
             {
                 string msg = String.Format("Проверка сектора FLASH - {0}/{1} {2}", i + 1, sectorcount, DateTime.Now.ToLongTimeString());
                 _formMain.ErrorTextFieldInvoke(msg);
-                byte[] v2 = new byte[_flashPageSize];
-                ReadSectorFlash(i + 1, v2);
+                byte[] flashSector = new byte[_flashPageSize];
+                ReadSectorFlash(i + 1, flashSector);
 
                 byte[] tSector;
                 FillFlashSector(i, out tSector);
@@ -201,7 +201,7 @@ namespace FirmwareUpdate
                 // mismatch also fails verification.
                 for (int t = 0; t < tSector.Length; t++)
                 {
-                    if (v2[t] != tSector[t])
+                    if (flashSector[t] != tSector[t])
                     {
                         throw new FendevikProtocolException("Сбой при проверке записи во FLASH.");
                     }
@@ -212,15 +212,15 @@ namespace FirmwareUpdate
         protected void VerifyFirmwareHeader()
         {
             _formMain.ErrorTextFieldInvoke("Проверка заголовка...");
-            byte[] v2 = new byte[_flashPageSize];
-            ReadSectorFlash(0, v2);
+            byte[] flashSector = new byte[_flashPageSize];
+            ReadSectorFlash(0, flashSector);
 
             byte[] tSector;
             byte[] headerBytes = FirmwareHeader.GetBytes(_firmwareHeader);
             FillFlashSectorHeader(headerBytes, out tSector);
             for (int t = 0; t < tSector.Length; t++)
             {
-                if (v2[t] != tSector[t])
+                if (flashSector[t] != tSector[t])
                 {
                     throw new FendevikProtocolException("Сбой при проверке записи заголовка.");
                 }
