@@ -137,11 +137,10 @@ namespace FirmwareUpdate
             {
                 try
                 {
-                    TimeSpan span = DateTime.Now - timeStart;
                     // For the first 10 seconds, sync bytes are sent every 50 ms. After that,
                     // GetVersion decides success. Protocol exceptions restart the loop until 20 seconds
                     // have passed; after that, or on any other exception, it ends and returns false.
-                    if (span.TotalSeconds > 10)
+                    if ((DateTime.Now - timeStart).TotalSeconds > 10)
                     {
                         if (_protocol.CmdGetVersion(out _firmwareInfo) != FendevikProtocol.ASK)
                         {
@@ -190,8 +189,7 @@ namespace FirmwareUpdate
 
             for (uint i = 0; i < sectorcount; i++)
             {
-                string msg = String.Format("Проверка сектора FLASH - {0}/{1} {2}", i + 1, sectorcount, DateTime.Now.ToLongTimeString());
-                _formMain.ErrorTextFieldInvoke(msg);
+                _formMain.ErrorTextFieldInvoke(String.Format("Проверка сектора FLASH - {0}/{1} {2}", i + 1, sectorcount, DateTime.Now.ToLongTimeString()));
                 byte[] flashSector = new byte[_flashPageSize];
                 ReadSectorFlash(i + 1, flashSector);
 
@@ -280,8 +278,7 @@ namespace FirmwareUpdate
 
             for (uint i = 0; i < sectorcount; i++)
             {
-                string msg = String.Format("Запись сектора FLASH - {0}/{1} {2}", i + 1, sectorcount, DateTime.Now.ToLongTimeString());
-                _formMain.ErrorTextFieldInvoke(msg);
+                _formMain.ErrorTextFieldInvoke(String.Format("Запись сектора FLASH - {0}/{1} {2}", i + 1, sectorcount, DateTime.Now.ToLongTimeString()));
                 byte[] tSector;
                 FillFlashSector(i, out tSector);
                 WriteFlashSector(i + 1, tSector);
@@ -428,7 +425,7 @@ namespace FirmwareUpdate
             // Otherwise the stored version is treated as undefined.
             if ((_firmwareInfo.VersionFirmware != ~_firmwareInfo.VersionFirmware2))
             {
-                tinfo = String.Format("Версия прошивки - не определена.");
+                tinfo = "Версия прошивки - не определена.";
             }
             else
                 tinfo = String.Format("Версия прошивки - {0}.{1}.{2}.{3}", (_firmwareInfo.VersionFirmware >> 24) & 0xFF, (_firmwareInfo.VersionFirmware >> 16) & 0xFF, (_firmwareInfo.VersionFirmware >> 8) & 0xFF, _firmwareInfo.VersionFirmware & 0xFF);
