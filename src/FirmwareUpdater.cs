@@ -26,7 +26,7 @@ namespace FirmwareUpdate
         /// bytes) the extended ones. _bootloaderSectorCountTag picks the entry, so it must be set
         /// before any page transfer.
         /// </summary>
-        private readonly UInt32[] FLASH_SECTOR_DATA_COUNT = { 64, 512 + 16 };
+        private readonly UInt32[] FLASH_SECTOR_DATA_COUNT = { 64, FLASH_SECTOR_DATA_SIZE + 16 };
         private UInt32 _flashRealPageSize = FLASH_SECTOR_DATA_SIZE;
 
         private FirmwareHeader _firmwareHeader;
